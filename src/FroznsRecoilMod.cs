@@ -10,6 +10,8 @@ using MelonLoader;
 using UnityEngine;
 using UnityEngine.Rendering;
 
+[assembly: MelonInfo(typeof(BelnoLio.FroznsRecoilMod), "Garlador's Recoil", "1.3.5", "BelnoLio")]
+
 namespace BelnoLio
 {
     public sealed class FroznsRecoilMod : MelonMod
@@ -1501,5 +1503,16 @@ namespace BelnoLio
         {
             public float Snap = 1f, Shake = 0.45f, Recovery = 7f, Vignette = 0.55f, Duration = 0.20f, Randomization = 1.4f;
         }
+
+        /// <summary>
+        /// Saved profile records store the class as 0..3, and the menus list it in this order.
+        /// </summary>
+        private enum WeaponClass { Pistol, SMG, Rifle, Shotgun }
+
+        private enum RecoilPreset { Custom, Light, Medium, Hard, Action }
+
+        private enum GunHandlingPreset { Custom, Controlled, Balanced, Loose, Wild }
+
+        private enum PlayerMovement { Still, Walking, Running, Crouching, Jumping }
     }
 }
