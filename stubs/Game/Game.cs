@@ -19,8 +19,8 @@ namespace StandInGame
 {
     public sealed class Game
     {
-        public const float FrameSeconds = 1f / 90f;
-        public const float StandingHeight = 1.7f;
+        private const float FrameSeconds = 1f / 90f;
+        private const float StandingHeight = 1.7f;
 
         private readonly MelonMod _mod;
         private readonly List<Gun> _guns = new List<Gun>();
