@@ -94,64 +94,61 @@ namespace BoneLib.BoneMenu
         }
     }
 
-    public sealed class BoolElement : Element
+    /// <summary>An element that shows a value and hands what a person chooses to its callback.</summary>
+    public abstract class ValueElement<T> : Element
     {
-        private readonly Action<bool> _callback;
+        private readonly Action<T> _callback;
 
-        internal BoolElement(string name, bool value, Action<bool> callback) : base(name)
+        protected ValueElement(string name, T value, Action<T> callback) : base(name)
         {
             Value = value;
             _callback = callback;
         }
 
-        public bool Value { get; set; }
-        internal override string Kind => "bool";
-        internal override string Shown => Value ? "on" : "off";
+        public T Value { get; set; }
 
-        internal override void Select()
+        protected void Choose(T value)
         {
-            Value = !Value;
-            _callback?.Invoke(Value);
+            Value = value;
+            _callback?.Invoke(value);
         }
     }
 
-    public sealed class FloatElement : Element
+    public sealed class BoolElement : ValueElement<bool>
     {
-        private readonly Action<float> _callback;
+        internal BoolElement(string name, bool value, Action<bool> callback) : base(name, value, callback) { }
+
+        internal override string Kind => "bool";
+        internal override string Shown => Value ? "on" : "off";
+
+        internal override void Select() { Choose(!Value); }
+    }
+
+    public sealed class FloatElement : ValueElement<float>
+    {
         private readonly float _increment, _min, _max;
 
-        internal FloatElement(string name, float value, float increment, float min, float max, Action<float> callback) : base(name)
+        internal FloatElement(string name, float value, float increment, float min, float max, Action<float> callback) : base(name, value, callback)
         {
-            Value = value;
             _increment = increment;
             _min = min;
             _max = max;
-            _callback = callback;
         }
 
-        public float Value { get; set; }
         internal override string Kind => "float";
         internal override string Shown => Value.ToString("0.####", System.Globalization.CultureInfo.InvariantCulture);
 
         /// <summary>A step moves by the increment, held within min..max; the sum is rounded so steps don't drift.</summary>
         internal override void Step(int direction)
         {
-            Value = Mathf.Clamp(MathF.Round(Value + _increment * direction, 4), _min, _max);
-            _callback?.Invoke(Value);
+            Choose(Mathf.Clamp(MathF.Round(Value + _increment * direction, 4), _min, _max));
         }
     }
 
-    public sealed class EnumElement : Element
+    public sealed class EnumElement : ValueElement<Enum>
     {
-        private readonly Action<Enum> _callback;
+        internal EnumElement(string name, Enum value, Action<Enum> callback) : base(name, value, callback) { }
 
-        internal EnumElement(string name, Enum value, Action<Enum> callback) : base(name)
-        {
-            Value = value;
-            _callback = callback;
-        }
-
-        public Enum Value { get; set; }
         internal override string Kind => "enum";
         internal override string Shown => Value.ToString();
 
@@ -160,8 +157,7 @@ namespace BoneLib.BoneMenu
         {
             Array values = Enum.GetValues(Value.GetType());
             int index = Array.IndexOf(values, Value);
-            Value = (Enum)values.GetValue((index + direction + values.Length) % values.Length);
-            _callback?.Invoke(Value);
+            Choose((Enum)values.GetValue((index + direction + values.Length) % values.Length));
         }
     }
 

@@ -73,8 +73,8 @@ namespace StandInGame
         /// <summary>The name of the gun in the left or right hand, or "empty".</summary>
         public string Held(string which)
         {
-            GameObject held = Player.GetObjectInHand(Hands(which)[0]);
-            return held != null ? held.GetComponentInParent<Gun>().name : "empty";
+            Gun gun = GunIn(Hands(which)[0]);
+            return gun != null ? gun.name : "empty";
         }
 
         /// <summary>Pitch (up is positive), yaw and roll in degrees.</summary>
@@ -183,10 +183,15 @@ namespace StandInGame
             return which == "left" ? new[] { Player.LeftHand } : which == "right" ? new[] { Player.RightHand } : new[] { Player.LeftHand, Player.RightHand };
         }
 
+        private static Gun GunIn(Hand hand)
+        {
+            GameObject held = Player.GetObjectInHand(hand);
+            return held != null ? held.GetComponentInParent<Gun>() : null;
+        }
+
         private IEnumerable<Gun> HeldGuns()
         {
-            return new[] { Player.RightHand, Player.LeftHand }.Select(Player.GetObjectInHand)
-                .Where(held => held != null).Select(held => held.GetComponentInParent<Gun>()).Distinct();
+            return new[] { Player.RightHand, Player.LeftHand }.Select(GunIn).Where(gun => gun != null).Distinct();
         }
 
         /// <summary>Spawns a gun (a body with Gun and Rigidbody, a child with Grip) into the hand(s).</summary>
