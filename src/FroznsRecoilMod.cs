@@ -1461,8 +1461,9 @@ namespace BelnoLio
                 _overlayTexture.Apply();
 
                 Renderer renderer = quad.GetComponent<Renderer>();
-                Shader shader = Shader.Find("Unlit/Transparent");
-                if (shader == null) shader = Shader.Find("Sprites/Default");
+                // Both shaders tint by the material color, whose alpha fades the vignette.
+                Shader shader = Shader.Find("Sprites/Default");
+                if (shader == null) shader = Shader.Find("UI/Default");
                 // With no shader, everything is torn down and _overlay stays null, so
                 // UpdateOverlay retries creation every frame.
                 if (shader == null)

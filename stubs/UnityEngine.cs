@@ -363,18 +363,27 @@ namespace UnityEngine
 
     public sealed class Shader : Object
     {
-        private static readonly string[] BuiltIn = { "Unlit/Transparent", "Sprites/Default" };
+        private static readonly string[] BuiltIn = { "Unlit/Transparent", "Sprites/Default", "UI/Default" };
+        // "Unlit/Transparent" has no color property: it draws its texture as it is.
+        private static readonly string[] Tinted = { "Sprites/Default", "UI/Default" };
 
         public static Shader Find(string name) { return BuiltIn.Contains(name) ? new Shader { name = name } : null; }
+
+        internal bool tinted => Tinted.Contains(name);
     }
 
     public sealed class Material : Object
     {
-        public Material(Shader shader) { name = shader.name; }
+        private readonly Shader _shader;
+
+        public Material(Shader shader) { name = shader.name; _shader = shader; }
 
         public Texture2D mainTexture { get; set; }
         public int renderQueue { get; set; }
         public Color color { get; set; } = new Color(1f, 1f, 1f);
+
+        /// <summary>The alpha the texture is drawn with: the color's only where the shader tints.</summary>
+        internal float drawnAlpha => _shader.tinted ? color.a : 1f;
     }
 
     public enum TextureFormat { RGBA32 }

@@ -55,13 +55,13 @@ namespace StandInGame
         public Vector3 ViewAngles => Angles(ViewRotation);
         public Transform Head => Player.Head;
 
-        /// <summary>The comfort vignette's alpha, or null when the camera has no overlay.</summary>
+        /// <summary>The comfort vignette's alpha as drawn, or null when the camera has no overlay.</summary>
         public float? VignetteAlpha
         {
             get
             {
                 Renderer overlay = _headset != null ? _headset.GetComponentInChildren<Renderer>() : null;
-                return overlay != null && overlay.material != null ? overlay.material.color.a : null;
+                return overlay != null && overlay.material != null ? overlay.material.drawnAlpha : null;
             }
         }
 
