@@ -325,7 +325,10 @@ namespace BelnoLio
             // "(Clone)" is stripped so spawned copies map to the same name.
             string displayName = CleanGunName(gun != null ? gun.name : "Unknown Gun");
             WeaponClass type = Classify(displayName);
-            return GetOrCreateGunProfile(GunProfileId(displayName), displayName, type, true);
+            string id = GunProfileId(displayName);
+            // As on load, a saved class stands where the name falls through to the Rifle fallback.
+            if (type == WeaponClass.Rifle && _gunProfiles.TryGetValue(id, out GunProfile saved)) type = saved.Type;
+            return GetOrCreateGunProfile(id, displayName, type, true);
         }
 
         private GunProfile GetOrCreateGunProfile(string id, string name, WeaponClass type, bool saveIndex)
