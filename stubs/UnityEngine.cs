@@ -363,13 +363,16 @@ namespace UnityEngine
 
     public sealed class Shader : Object
     {
-        private static readonly string[] BuiltIn = { "Unlit/Transparent", "Sprites/Default", "UI/Default" };
-        // "Unlit/Transparent" has no color property: it draws its texture as it is.
-        private static readonly string[] Tinted = { "Sprites/Default", "UI/Default" };
+        // Each built-in shader, and whether it tints by the material color. "Unlit/Transparent"
+        // has no color property: it draws its texture as it is.
+        private static readonly Dictionary<string, bool> BuiltIn = new Dictionary<string, bool>
+        {
+            ["Unlit/Transparent"] = false, ["Sprites/Default"] = true, ["UI/Default"] = true
+        };
 
-        public static Shader Find(string name) { return BuiltIn.Contains(name) ? new Shader { name = name } : null; }
+        public static Shader Find(string name) { return BuiltIn.ContainsKey(name) ? new Shader { name = name } : null; }
 
-        internal bool tinted => Tinted.Contains(name);
+        internal bool tinted => BuiltIn[name];
     }
 
     public sealed class Material : Object
