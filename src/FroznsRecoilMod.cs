@@ -92,7 +92,7 @@ namespace BelnoLio
             public MelonPreferences_Entry<int> RecoilPreset;
             public FloatElement[] Sliders;
             public BoolElement ReleaseToggle;
-            public EnumElement PresetElement;
+            public EnumElement HandlingPresetElement;
             public EnumElement RecoilPresetElement;
             public Page Page;
         }
@@ -408,7 +408,7 @@ namespace BelnoLio
                 (RecoilPreset)Mathf.Clamp(profile.RecoilPreset.Value, (int)RecoilPreset.Custom, (int)RecoilPreset.Action),
                 value => ApplyGunRecoilPreset(profile, (RecoilPreset)value));
             AddTypePresetButtons(recoilPage, profile.Type, preset => ApplyGunRecoilPreset(profile, preset));
-            profile.PresetElement = handlingPage.CreateEnum("Gun Handling Preset", PresetColor,
+            profile.HandlingPresetElement = handlingPage.CreateEnum("Gun Handling Preset", PresetColor,
                 (GunHandlingPreset)Mathf.Clamp(profile.HandlingPreset.Value, 0, 4),
                 value => ApplyGunHandlingPreset(profile, (GunHandlingPreset)value));
             if (profile.Type == WeaponClass.Shotgun)
@@ -475,8 +475,8 @@ namespace BelnoLio
             }
             if (profile.ReleaseToggle != null)
                 profile.ReleaseToggle.Value = profile.AllowRelease.Value;
-            if (profile.PresetElement != null)
-                profile.PresetElement.Value = (GunHandlingPreset)Mathf.Clamp(profile.HandlingPreset.Value, 0, 4);
+            if (profile.HandlingPresetElement != null)
+                profile.HandlingPresetElement.Value = (GunHandlingPreset)Mathf.Clamp(profile.HandlingPreset.Value, 0, 4);
             if (profile.RecoilPresetElement != null)
                 profile.RecoilPresetElement.Value = (RecoilPreset)Mathf.Clamp(profile.RecoilPreset.Value, (int)RecoilPreset.Custom, (int)RecoilPreset.Action);
             LoggerInstance.Msg("Loaded saved gun properties for " + profile.Name + ".");
@@ -509,8 +509,8 @@ namespace BelnoLio
             if (index >= 6 && index < 8)
             {
                 profile.HandlingPreset.Value = (int)GunHandlingPreset.Custom;
-                if (profile.PresetElement != null)
-                    profile.PresetElement.Value = GunHandlingPreset.Custom;
+                if (profile.HandlingPresetElement != null)
+                    profile.HandlingPresetElement.Value = GunHandlingPreset.Custom;
             }
             else
             {
@@ -553,8 +553,8 @@ namespace BelnoLio
                 if (profile.ReleaseToggle != null)
                     profile.ReleaseToggle.Value = profile.AllowRelease.Value;
             }
-            if (profile.PresetElement != null)
-                profile.PresetElement.Value = preset;
+            if (profile.HandlingPresetElement != null)
+                profile.HandlingPresetElement.Value = preset;
             Save();
         }
 
@@ -631,7 +631,7 @@ namespace BelnoLio
             profile.Sliders[1].Value = profile.ReleaseForce.Value;
             if (profile.ReleaseToggle != null)
                 profile.ReleaseToggle.Value = profile.AllowRelease.Value;
-            profile.PresetElement.Value = GunHandlingPreset.Balanced;
+            profile.HandlingPresetElement.Value = GunHandlingPreset.Balanced;
             Save();
         }
 
