@@ -409,7 +409,7 @@ namespace BelnoLio
                 value => ApplyGunRecoilPreset(profile, (RecoilPreset)value));
             AddTypePresetButtons(recoilPage, profile.Type, preset => ApplyGunRecoilPreset(profile, preset));
             profile.HandlingPresetElement = handlingPage.CreateEnum("Gun Handling Preset", PresetColor,
-                (GunHandlingPreset)Mathf.Clamp(profile.HandlingPreset.Value, 0, 4),
+                (GunHandlingPreset)Mathf.Clamp(profile.HandlingPreset.Value, (int)GunHandlingPreset.Custom, (int)GunHandlingPreset.Wild),
                 value => ApplyGunHandlingPreset(profile, (GunHandlingPreset)value));
             if (profile.Type == WeaponClass.Shotgun)
             {
@@ -476,7 +476,7 @@ namespace BelnoLio
             if (profile.ReleaseToggle != null)
                 profile.ReleaseToggle.Value = profile.AllowRelease.Value;
             if (profile.HandlingPresetElement != null)
-                profile.HandlingPresetElement.Value = (GunHandlingPreset)Mathf.Clamp(profile.HandlingPreset.Value, 0, 4);
+                profile.HandlingPresetElement.Value = (GunHandlingPreset)Mathf.Clamp(profile.HandlingPreset.Value, (int)GunHandlingPreset.Custom, (int)GunHandlingPreset.Wild);
             if (profile.RecoilPresetElement != null)
                 profile.RecoilPresetElement.Value = (RecoilPreset)Mathf.Clamp(profile.RecoilPreset.Value, (int)RecoilPreset.Custom, (int)RecoilPreset.Action);
             LoggerInstance.Msg("Loaded saved gun properties for " + profile.Name + ".");
@@ -527,8 +527,7 @@ namespace BelnoLio
             if (preset != GunHandlingPreset.Custom)
             {
                 // Shotguns always get 1 shot. The other presets give Controlled 6/10, Balanced the
-                // class default, Loose 4/8 and the last preset 3/6, with the first number for
-                // pistols.
+                // class default, Loose 4/8 and Wild 3/6, with the first number for pistols.
                 float presetShots = profile.Type == WeaponClass.Shotgun ? 1f :
                     preset == GunHandlingPreset.Controlled ? (profile.Type == WeaponClass.Pistol ? 6f : 10f) :
                     preset == GunHandlingPreset.Balanced ? DefaultShotsBeforeRelease(profile.Type) :
