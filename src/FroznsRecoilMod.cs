@@ -1015,16 +1015,16 @@ namespace BelnoLio
                 float kickDegrees = settings.Snap * dynamicScale * profile.HandlingMultiplier.Value * cadenceScale;
                 // The jitter range follows 80% of the dynamic factor. Example: randomization 1.9
                 // and dynamic 1.5 give 1.9 × 1.4 = 2.66°. It is zero when there is no kick.
-                float sessionRange = kickDegrees > 0f ? Mathf.Clamp(settings.Randomization * Mathf.Lerp(1f, dynamicScale, 0.8f), 0f, 5f) : 0f;
+                float jitterRange = kickDegrees > 0f ? Mathf.Clamp(settings.Randomization * Mathf.Lerp(1f, dynamicScale, 0.8f), 0f, 5f) : 0f;
                 // The vertical kick is Snap × 5.8 capped at 6.5°, plus jitter, and then clamped to
                 // 0.15–6.5°. Example: a Rifle with snap 0.69 at scale 1 gives 4.0° ± jitter. A
                 // Pistol with snap 0.48 gives 2.78°.
-                float verticalSpike = kickDegrees > 0f ? Mathf.Clamp(Mathf.Min(kickDegrees * 5.8f, 6.5f) + UnityEngine.Random.Range(-sessionRange, sessionRange), 0.15f, 6.5f) : 0f;
+                float verticalSpike = kickDegrees > 0f ? Mathf.Clamp(Mathf.Min(kickDegrees * 5.8f, 6.5f) + UnityEngine.Random.Range(-jitterRange, jitterRange), 0.15f, 6.5f) : 0f;
                 if (verticalSpike > 0f)
                     _rotationKick.x = Mathf.Max(_rotationKick.x - verticalSpike, -11f);
-                _rotationKick.y = Mathf.Clamp(_rotationKick.y + UnityEngine.Random.Range(-sessionRange, sessionRange), -8f, 8f);
+                _rotationKick.y = Mathf.Clamp(_rotationKick.y + UnityEngine.Random.Range(-jitterRange, jitterRange), -8f, 8f);
                 // Roll jitter grows with Shake. The 0.4 base keeps some roll even at shake 0.
-                _rotationKick.z = Mathf.Clamp(_rotationKick.z + UnityEngine.Random.Range(-sessionRange, sessionRange) * (0.4f + settings.Shake), -6f, 6f);
+                _rotationKick.z = Mathf.Clamp(_rotationKick.z + UnityEngine.Random.Range(-jitterRange, jitterRange) * (0.4f + settings.Shake), -6f, 6f);
                 TryApplyArmKick(gun, profile, dynamicScale, cadenceScale);
             }
             if (_vignetteEnabled.Value && settings.Vignette > 0f)
@@ -1235,11 +1235,10 @@ namespace BelnoLio
             ResetReleaseCountsForDroppedGuns();
 
             _cameraSearchTimer -= dt;
-            float recovery = _recoveryRate;
             // This is frame-rate independent exponential decay toward zero. With Recovery 15 and
             // dt 0.011 s, the fraction removed is 1 - e^-0.165 ≈ 0.15, so about 15% of the kick is
             // removed each frame.
-            _rotationKick = Vector3.Lerp(_rotationKick, Vector3.zero, 1f - Mathf.Exp(-recovery * dt));
+            _rotationKick = Vector3.Lerp(_rotationKick, Vector3.zero, 1f - Mathf.Exp(-_recoveryRate * dt));
             _vignetteTimer = Mathf.Max(0f, _vignetteTimer - dt);
             // Fading is slow, at 0.2 per second, while the timer runs, then 3 per second. Example:
             // from 0.78 it clears about 0.26 s after the timer ends.
