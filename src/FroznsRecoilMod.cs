@@ -283,12 +283,8 @@ namespace BelnoLio
                     // Out-of-range stored class numbers are clamped into the enum's range rather
                     // than rejected.
                     WeaponClass saved = (WeaponClass)Mathf.Clamp(record.Type, 0, Enum.GetValues(typeof(WeaponClass)).Length - 1);
-                    WeaponClass detected = Classify(record.Name);
-                    // A saved class is kept only when the name falls through to the Rifle
-                    // fallback. A name that now matches a specific class overrides the saved one.
-                    WeaponClass type = detected == WeaponClass.Rifle && saved != WeaponClass.Rifle ? saved : detected;
                     // The index is not rewritten while it is being read.
-                    GetOrCreateGunProfile(record.Id, record.Name, type, false);
+                    GetOrCreateGunProfile(record.Id, record.Name, ClassifyKeepingSaved(record.Name, saved), false);
                 }
             }
             catch (Exception ex)
@@ -324,10 +320,8 @@ namespace BelnoLio
         {
             // "(Clone)" is stripped so spawned copies map to the same name.
             string displayName = CleanGunName(gun != null ? gun.name : "Unknown Gun");
-            WeaponClass type = Classify(displayName);
             string id = GunProfileId(displayName);
-            // As on load, a saved class stands where the name falls through to the Rifle fallback.
-            if (type == WeaponClass.Rifle && _gunProfiles.TryGetValue(id, out GunProfile saved)) type = saved.Type;
+            WeaponClass type = _gunProfiles.TryGetValue(id, out GunProfile saved) ? ClassifyKeepingSaved(displayName, saved.Type) : Classify(displayName);
             return GetOrCreateGunProfile(id, displayName, type, true);
         }
 
@@ -1217,6 +1211,16 @@ namespace BelnoLio
             if (n.Contains("smg") || n.Contains("submachine") || n.Contains("machine pistol") || n.Contains("mp5") || n.Contains("mp7") || n.Contains("uzi") || n.Contains("p90") || n.Contains("mac10") || n.Contains("vector") || n.Contains("tec9")) return WeaponClass.SMG;
             if (IsPistolName(n)) return WeaponClass.Pistol;
             return WeaponClass.Rifle;
+        }
+
+        /// <summary>
+        /// A saved class is kept only when the name falls through to the Rifle fallback. A name
+        /// that now matches a specific class overrides the saved one.
+        /// </summary>
+        private static WeaponClass ClassifyKeepingSaved(string name, WeaponClass saved)
+        {
+            WeaponClass detected = Classify(name);
+            return detected == WeaponClass.Rifle ? saved : detected;
         }
 
         private static bool IsPistolName(string name)
